@@ -1,0 +1,7 @@
+namespace ElastiLog;
+
+internal static class CommonFieldNames
+{
+    public const string Duration = "duration";
+    public const string TotalDuration = "durationTotal";
+}

@@ -1,0 +1,8 @@
+namespace ElastiLog
+{
+    public enum ElastiLogMethod
+    {
+        POST,
+        PUT
+    }
+}
