@@ -22,7 +22,7 @@ namespace ElastiLog
         { "scheme", request.Scheme },
         { "host", request.Host.Host },
         { "port", request.Host.Port },
-        { "path", request.Path},
+        { "path", request.Path.Value },
         { "method", request.Method },
         { "traceidentifier", context.TraceIdentifier },
         { "clientIp", context.Connection.RemoteIpAddress?.ToString() }

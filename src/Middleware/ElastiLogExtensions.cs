@@ -22,6 +22,7 @@ public static class ElastiLogExtensions
                 }; 
             });
             
+            services.AddHttpContextAccessor();
             services.AddSingleton<HttpDataService>();
             services.AddSingleton<ElastiLogSender>();
             services.AddSingleton<ElastiLogFactory>();
