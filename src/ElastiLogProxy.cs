@@ -19,7 +19,7 @@ namespace ElastiLog
     /// <summary>
     /// Resolved again on every member access, so successive calls may reach different instances.
     /// </summary>
-    private ElastiLog? Current { get => factory.GetInstance(); }
+    private ElastiLog? Current { get => factory?.GetInstance(); }
     /// <summary>
     /// With no current instance, the getter returns this object's own default and the setter does
     /// nothing.
