@@ -57,7 +57,7 @@ public class ElastiLogMiddleware : IMiddleware
             {
                 elasticLogger["phase"] = "start";
 
-                this.sender.SendAsync(elasticLogger.SnapshotRootFields(), context.TraceIdentifier);
+                await this.sender.SendAsync(elasticLogger.SnapshotRootFields(), context.TraceIdentifier);
                 startDocumentSent = true;
             }
 
