@@ -138,7 +138,7 @@ namespace ElastiLog
         if (!debug)
         {
           // Exceptions from this call still reach the catch below and are dropped there.
-          await client.SendAsync(request); // the response is not inspected
+          (await client.SendAsync(request)).Dispose(); // the response is not inspected
           return;
         }
 

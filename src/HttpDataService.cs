@@ -46,8 +46,8 @@ namespace ElastiLog
       }
       if (context.User?.Claims?.Any()==true)
       {
-        // A claim type that appears twice throws, because keys must be unique.
-        data["claims"] = context.User.Claims.ToDictionary(n => n.Type.TrimStart('.'), n => n.Value);
+        // The values of a claim type that appears more than once, such as roles, are joined by commas.
+        data["claims"] = context.User.Claims.GroupBy(n => n.Type.TrimStart('.')).ToDictionary(g => g.Key, g => string.Join(",", g.Select(n => n.Value)));
       }
       return data;
     }

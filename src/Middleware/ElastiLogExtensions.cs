@@ -10,14 +10,14 @@ public static class ElastiLogExtensions
 {
         public static void AddElastiLog(this IServiceCollection services, Action<ElastiLogOptions> config = null)
         {
-            //This causes certificate validation to be ALWAYS ok, so the Elastic certiciate can be self-signed
+            //The Elastic certificate must pass validation; a self-signed one must be trusted by the machine
             services.AddHttpClient("ElastiLog").ConfigurePrimaryHttpMessageHandler(() =>
             {
                 return new SocketsHttpHandler
                 {
                     SslOptions =
                     {
-                        RemoteCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => true
+                        RemoteCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None
                     }
                 }; 
             });

@@ -103,7 +103,7 @@ namespace ElastiLog.Tests
       context.Request.Headers["Cookie"] = "sid=abc";
       context.Request.Headers["authorization"] = "Bearer secret";
       context.Request.Headers["X-Test"] = "v";
-      context.User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim("name", "bob") }, "test"));
+      context.User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim("name", "bob"), new Claim("role", "admin"), new Claim("role", "user") }, "test"));
       context.Response.StatusCode = 404;
       context.Response.Headers["Set-Cookie"] = "sid=abc";
       context.Response.Headers["X-Out"] = new[] { "1", "2" };
@@ -118,7 +118,8 @@ namespace ElastiLog.Tests
       Assert.Equal("***", header["authorization"]);
       Assert.Equal("v", header["X-Test"]);
       Assert.Equal("***", ((Dictionary<string, string>)request["cookie"])["sid"]);
-      Assert.Equal("bob", ((Dictionary<string, string>)request["claims"])["name"]);
+      var claims = (Dictionary<string, string>)request["claims"];
+      Assert.Equal(("bob", "admin,user"), (claims["name"], claims["role"]));
 
       var response = service.GetResponseData(context);
       Assert.Equal(404, response["statuscode"]);

@@ -1,8 +1,11 @@
 using Microsoft.Extensions.DependencyInjection;
+using ElastiLog.Middleware;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Http;
+using System.Net.Security;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -28,6 +31,21 @@ namespace ElastiLog.Tests
       Assert.Equal(("PUT", $"/elastilog-{Today}/_doc/a%2Fb%20c"), (docs[1].Method, docs[1].Path));
       Assert.All(docs, d => Assert.Equal("ApiKey abc", d.Auth));
       Assert.Equal("hi", docs[0].Body.GetProperty("message").GetString());
+    }
+
+    [Fact]
+    public void TheServerCertificateMustPassValidation()
+    {
+      var services = new ServiceCollection();
+      services.AddElastiLog();
+      var handler = services.BuildServiceProvider().GetRequiredService<IHttpMessageHandlerFactory>().CreateHandler("ElastiLog");
+      while (handler is DelegatingHandler outer)
+      {
+        handler = outer.InnerHandler;
+      }
+      var validate = ((SocketsHttpHandler)handler).SslOptions.RemoteCertificateValidationCallback;
+      Assert.False(validate(null, null, null, SslPolicyErrors.RemoteCertificateChainErrors));
+      Assert.True(validate(null, null, null, SslPolicyErrors.None));
     }
 
     [Fact]
