@@ -23,7 +23,7 @@ namespace ElastiLog
     /// Null until the first BeginScope; from then on it holds the root scope first, then every
     /// child scope in the order it was created.
     /// </summary>
-    private System.Collections.Generic.List<ElastiLogScope> _scopes;
+    private List<ElastiLogScope> _scopes;
 
     public ElastiLog()
     {
@@ -50,7 +50,7 @@ namespace ElastiLog
       _activeScope._builder.AppendLine(message);
       // The delta is the time since the previous mark in this scope. For example, a message at 120
       // ms after a mark at 40 ms writes "--- 80 ms ---".
-      var elapsed = (long)_timer.ElapsedMilliseconds;
+      var elapsed = _timer.ElapsedMilliseconds;
       var delta = elapsed - _activeScope._lastTime;
       _activeScope._lastTime = elapsed;
       _activeScope._builder.AppendLine($"--- {delta} ms ---");
@@ -237,8 +237,7 @@ namespace ElastiLog
 
       // The parent gets the state text, or an empty line for non-string state, before the active
       // scope switches.
-      var old = state as string;
-      _activeScope._builder.AppendLine(old ?? "");
+      _activeScope._builder.AppendLine(state as string ?? "");
       _activeScope = scope;
 
       // String state therefore appears in both the parent and the child. In the child it is

@@ -35,7 +35,7 @@ namespace ElastiLog
 
     public void Dispose()
     {
-      var elapsed = (long)_logger._timer.ElapsedMilliseconds;
+      var elapsed = _logger._timer.ElapsedMilliseconds;
       // This total includes the time spent in this scope's own children.
       _fields["durationTotal"] = elapsed - _startTime;
 

@@ -70,7 +70,7 @@ namespace ElastiLog
     private string BuildIndex()
     {
       var index = configuration.Value.Index;
-      var today = System.DateTime.Today;
+      var today = DateTime.Today;
       // This uses the local date, zero-padded. 5 September 2023 with the default Index gives
       // "elastilog-2023.09.05".
       return index.Replace("{yyyy}", today.Year.ToString())

@@ -27,7 +27,7 @@ namespace ElastiLog
       _configuration = provider.GetService(typeof(IOptions<ElastiLogConfiguration>)) as IOptions<ElastiLogConfiguration>;
     }
 
-    public Microsoft.Extensions.Logging.ILogger CreateLogger(string categoryName)
+    public ILogger CreateLogger(string categoryName)
     {
       // Resolve the category config: a configured category matching categoryName wins,
       // otherwise fall back to the 'Default' category.
@@ -58,8 +58,7 @@ namespace ElastiLog
 
       // Cached per matched key, not per category. Every category that falls back to Default shares
       // one logger, whose level comes from the first call.
-      var result = _instances.GetOrAdd(category, _ => new DynamicContextElastiLogger(_elastiLogFactory, logLevel));
-      return result;
+      return _instances.GetOrAdd(category, _ => new DynamicContextElastiLogger(_elastiLogFactory, logLevel));
     }
 
     public void Dispose()

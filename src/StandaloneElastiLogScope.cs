@@ -57,10 +57,9 @@ namespace ElastiLog
         // Nested scopes must be disposed before this point, because their totals are read here.
         foreach (var logmessage in _instance.BuildLogMessages())
         {
-          var json = logmessage.Fields;
           // The send is not awaited, so Dispose returns before the posts finish. The sender
           // swallows its own failures.
-          _sender.SendAsync(json);
+          _sender.SendAsync(logmessage.Fields);
         }
       }
       finally

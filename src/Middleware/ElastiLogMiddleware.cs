@@ -34,13 +34,11 @@ public class ElastiLogMiddleware : IMiddleware
         //Make this instance scoped to this request through the injected factory.
         this.elasticFactory.CurrentHttpContextInstance = elasticLogger;
 
-        DateTime elasticTimestamp = DateTime.Now;
-        
         bool startDocumentSent = false;
 
         try
         {
-            elasticLogger["time"] = elasticTimestamp;
+            elasticLogger["time"] = DateTime.Now;
 
             if (userSettings.AddDefaultRequest)
                 elasticLogger["request"] = this.httpDataService.GetRequestData(context);
@@ -80,9 +78,7 @@ public class ElastiLogMiddleware : IMiddleware
 
             bool sentAsync = false;
 
-            var messages = elasticLogger.BuildLogMessages();
-
-            foreach (var (doUpdate, logLine) in messages)
+            foreach (var (doUpdate, logLine) in elasticLogger.BuildLogMessages())
             {
                 if (userSettings.EnableStartLogging && doUpdate)
                 {
