@@ -125,7 +125,7 @@ namespace ElastiLog
           {
             childDurations[scope._parent] =
               childDurations.GetValueOrDefault(scope._parent)
-              + (long)scope._fields["durationTotal"];
+              + (long)scope._fields[CommonFieldNames.TotalDuration];
           }
         }
 
@@ -134,7 +134,7 @@ namespace ElastiLog
           if (!scope._dontlog)
           {
             scope.Build();
-            scope._fields["duration"] = (long)scope._fields["durationTotal"] - childDurations.GetValueOrDefault(scope);
+            scope._fields[CommonFieldNames.Duration] = (long)scope._fields[CommonFieldNames.TotalDuration] - childDurations.GetValueOrDefault(scope);
             yield return (scope.IsRoot,scope._fields);
           }
         }
@@ -145,7 +145,7 @@ namespace ElastiLog
         {
           _activeScope.Build();
           // There are no children, so the exclusive duration is the same as total.
-          _activeScope._fields["duration"] = _activeScope._fields["durationTotal"];
+          _activeScope._fields[CommonFieldNames.Duration] = _activeScope._fields[CommonFieldNames.TotalDuration];
           yield return (true, _activeScope._fields);
         }
       }

@@ -22,11 +22,11 @@ namespace ElastiLog
     public bool _dontlog;
     public Dictionary<string, object> Build()
     {
-      if (!_fields.ContainsKey("durationTotal"))
+      if (!_fields.ContainsKey(CommonFieldNames.TotalDuration))
       {
         // A disposed scope keeps the total set by Dispose. Otherwise the logger's current Elapsed
         // is used.
-        _fields["durationTotal"] = _logger.Elapsed;
+        _fields[CommonFieldNames.TotalDuration] = _logger.Elapsed;
       }
       _fields["loglevel"] = _currentLogLevel.ToString();
       _fields["message"] = _builder.ToString();
@@ -37,7 +37,7 @@ namespace ElastiLog
     {
       var elapsed = _logger._timer.ElapsedMilliseconds;
       // This total includes the time spent in this scope's own children.
-      _fields["durationTotal"] = elapsed - _startTime;
+      _fields[CommonFieldNames.TotalDuration] = elapsed - _startTime;
 
       if (_parent != null)
       {
