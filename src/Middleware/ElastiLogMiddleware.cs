@@ -76,14 +76,14 @@ public class ElastiLogMiddleware : IMiddleware
             if (userSettings.EnableStartLogging)
                 elasticLogger["phase"] = "completed";
 
-            bool sentAsync = false;
+            bool completedDocumentSent = false;
 
-            foreach (var (doUpdate, logLine) in elasticLogger.BuildLogMessages())
+            foreach (var (isRoot, logLine) in elasticLogger.BuildLogMessages())
             {
-                if (userSettings.EnableStartLogging && doUpdate)
+                if (userSettings.EnableStartLogging && isRoot)
                 {
                     this.sender.SendAsync(logLine, context.TraceIdentifier);
-                    sentAsync = true;
+                    completedDocumentSent = true;
                 }
                 else
                 {
@@ -92,7 +92,7 @@ public class ElastiLogMiddleware : IMiddleware
             }
 
             // Fallback: make sure the start document is definitely updated even if no exception occurred (because no messages)
-            if (userSettings.EnableStartLogging && startDocumentSent && !sentAsync)
+            if (userSettings.EnableStartLogging && startDocumentSent && !completedDocumentSent)
                 this.sender.SendAsync(elasticLogger.SnapshotRootFields(), context.TraceIdentifier);
 
             this.elasticFactory.CurrentHttpContextInstance = null;
