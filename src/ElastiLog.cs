@@ -242,10 +242,10 @@ namespace ElastiLog
 
       // String state therefore appears in both the parent and the child. In the child it is
       // followed by "---".
-      var newString = state as string;
-      if (newString != null)
+      var text = state as string;
+      if (text != null)
       {
-        _activeScope._builder.AppendLine(newString);
+        _activeScope._builder.AppendLine(text);
         _activeScope._builder.AppendLine("---");
       }
 
