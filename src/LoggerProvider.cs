@@ -8,7 +8,7 @@ using System.Collections.Concurrent;
 namespace ElastiLog
 {
   /// <summary>
-  /// ASP.Net has logger providers that can be added as services. Use AddLogging(n=>n.AddElastiLogger()) as an extension to services.
+  /// ASP.Net has logger providers that can be added as services. UseElastiLog adds this one to the app's ILoggerFactory.
   /// </summary>
   public class LoggerProvider : ILoggerProvider
   {
